@@ -171,7 +171,7 @@ namespace CyteTia
 			{
 				switch (components[i].package)
 				{
-					case PackageType.file:
+					case PackageType.runtime:
 						if (RegistryKeys.IsInstalled(components[i].ProductCode) == false)
 						{
 							components[i].Update = true;
@@ -868,7 +868,7 @@ namespace CyteTia
 			this.Refresh();
 
 			ProcessStartInfo psiStart = new ProcessStartInfo();
-			if (component.package == PackageType.file)
+			if (component.package == PackageType.runtime)
 			{
 				psiStart.WorkingDirectory = Path.GetTempPath();
 				psiStart.FileName = component.PackageFile;
