@@ -871,7 +871,7 @@ namespace CyteTia
 			if (component.package == PackageType.runtime)
 			{
 				psiStart.WorkingDirectory = Path.GetTempPath();
-				psiStart.FileName = component.PackageFile;
+				psiStart.FileName = Path.GetTempPath() + "\\" + component.PackageFile;
 				psiStart.Arguments = String.Format("{0}", component.CommandLine);
 			}
 			else if (component.package == PackageType.msi)
@@ -988,6 +988,12 @@ namespace CyteTia
 		// After the form has been initialized
 		private void OnShown(object sender, System.EventArgs e)
 		{
+			// Mono raises Shown even after OnLoad has closed the form
+			if (IsDisposed)
+			{
+				return;
+			}
+
 			try
 			{
 				// Raise to the top...
