@@ -33,16 +33,17 @@ namespace CyteTia.Tests
 			foreach (string sModule in modules)
 			{
 				string[] parts = sModule.Split(' ');
+				string sProductCode = "{" + parts[0] + "-" + parts[1] + "}";
 				using (RegistryKey key = Microsoft.Win32.Registry.LocalMachine.CreateSubKey(String.Format(Constants.MODULE_KEY, Constants.COMPANY) + "\\" + parts[0]))
 				{
 					key.SetValue(Constants.LATEST_VERSION_VALUE, parts[1]);
-					key.SetValue(Constants.PRODUCT_CODE_VALUE, "{" + parts[0] + "-" + parts[1] + "}");
+					key.SetValue(Constants.PRODUCT_CODE_VALUE, sProductCode);
 					if (parts.Length > 2)
 					{
 						key.CreateSubKey(Constants.DATA_SUBKEY).SetValue(Constants.EXPIRATION_DATE_VALUE, parts[2]);
 					}
 				}
-				Install("{" + parts[0] + "-" + parts[1] + "}");
+				Install(sProductCode);
 			}
 		}
 
@@ -72,8 +73,9 @@ namespace CyteTia.Tests
 					{
 						// Mono's MessageBox keeps its text here; another dialog (an unhandled exception's) goes by its type
 						FieldInfo text = form.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
-						texts.Add(text != null ? (string)text.GetValue(form) : form.GetType().Name);
-						Console.WriteLine("Closed: " + texts[texts.Count - 1]);
+						string sText = text != null ? (string)text.GetValue(form) : form.GetType().Name;
+						texts.Add(sText);
+						Console.WriteLine("Closed: " + sText);
 						form.Close();
 					}
 				}

@@ -37,10 +37,11 @@ namespace CyteTia.Tests
 		[Fact]
 		public void DownloadChecksThePackageHash()
 		{
+			ConnectionSettings settings = Fixture.Settings("http");
 			Main main = new Main();
-			typeof(Main).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, Fixture.Settings("http"));
+			typeof(Main).GetField("settings", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(main, settings);
 			MethodInfo download = typeof(Main).GetMethod("DownloadPackage", BindingFlags.NonPublic | BindingFlags.Instance);
-			Component component = Program.GetManifest(Fixture.Settings("http")).Components[1];
+			Component component = Program.GetManifest(settings).Components[1];
 			Assert.True((bool)download.Invoke(main, new object[] { component }));
 			component.Hash = new string('0', 64);
 			Assert.False((bool)download.Invoke(main, new object[] { component }));
