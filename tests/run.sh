@@ -6,7 +6,7 @@ top=$(cd "$(dirname "$0")/.." && pwd)
 dotnet build "$top/tests" -c Release -v q -nologo
 pids=$("$top/stubs/servers.sh")
 registry=$(mktemp -d)
-trap 'kill $pids 2>/dev/null; rm -rf "$registry"' EXIT
+trap 'kill $pids 2>/dev/null || true; rm -rf "$registry"' EXIT
 export MONO_REGISTRY_PATH=$registry MONO_IOMAP=all PATH="$top/stubs:$PATH" LANG=en_CA.UTF-8
 unset LC_ALL
 xvfb-run -a mono "${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe" \
