@@ -175,6 +175,13 @@ namespace CyteTia
 						if (RegistryKeys.IsInstalled(components[i].ProductCode) == false)
 						{
 							components[i].Update = true;
+							bUpdatesAvailable = true;
+						}
+
+						// Iterate for dependencies
+						if (UpdatesAvailable(components[i].Components, sCompany))
+						{
+							bUpdatesAvailable = true;
 						}
 						break;
 					
@@ -450,6 +457,7 @@ namespace CyteTia
 				{
 					MessageBox.Show(rm.GetString("UpdateBlockedText"));
 				}
+				LogFile.Close();
 				return;
 			}
 
@@ -597,6 +605,7 @@ namespace CyteTia
 				settingsReader.DtdProcessing = DtdProcessing.Prohibit;
 				settingsReader.XmlResolver = null;
 				this.settings = (ConnectionSettings)(settingsParser.Deserialize(settingsReader));
+				settingsReader.Close();
 			}
 			catch (Exception exception)
 			{
@@ -947,8 +956,11 @@ namespace CyteTia
 					Program.LogFile.WriteLine(String.Format("Uninstall string: {0}...", psiStart.Arguments));
 					Process process = Process.Start(psiStart);
 					process.WaitForExit();
-					bInstallCanceled = (process.ExitCode == 0) ? false : true;
-					Program.LogFile.WriteLine(String.Format("Removal successful: {0}", !bInstallCanceled));
+					if (process.ExitCode != 0)
+					{
+						bInstallCanceled = true;
+					}
+					Program.LogFile.WriteLine(String.Format("Removal successful: {0}", process.ExitCode == 0));
 				}
 				Program.LogFile.WriteLine(String.Format("Checking product code {0}...Done.", legacy[i].ProductCode));
 			}

@@ -29,7 +29,10 @@ namespace CyteTia.Tests
 			Assert.False(manifest.Components[0].Update);
 			Assert.True(manifest.Components[0].Components[0].Update);
 
+			// The runtime, a dependency of AX01 too, is missing until installed
 			Fixture.Registry("AX01 2.1.0", "AX02 1.5.0", "AX03 3.0.2");
+			Assert.True(Program.UpdatesAvailable(Program.GetManifest(Fixture.Settings("http")).Components, Constants.COMPANY));
+			Fixture.Install(manifest.Components[0].Components[1].ProductCode);
 			Assert.False(Program.UpdatesAvailable(Program.GetManifest(Fixture.Settings("http")).Components, Constants.COMPANY));
 		}
 

@@ -23,14 +23,19 @@ namespace CyteTia.Tests
 			runtime.package = PackageType.runtime;
 			runtime.ProductCode = "{RUNTIME}";
 
-			// Neither a module that needs a newer CyteTia nor a missing runtime makes an update
-			Assert.False(Program.UpdatesAvailable(new Component[] { module, runtime }, Constants.COMPANY));
+			// A module that needs a newer CyteTia makes no update; a missing runtime does, and its dependencies are checked
+			Assert.False(Program.UpdatesAvailable(new Component[] { module }, Constants.COMPANY));
 			Assert.False(module.Update);
+			runtime.Components = new Component[] { module };
+			module.VersionDependency = null;
+			Assert.True(Program.UpdatesAvailable(new Component[] { runtime }, Constants.COMPANY));
 			Assert.True(runtime.Update);
+			Assert.True(module.Update);
 
 			runtime.Update = false;
+			runtime.Components = null;
 			Fixture.Install("{RUNTIME}");
-			Program.UpdatesAvailable(new Component[] { runtime }, Constants.COMPANY);
+			Assert.False(Program.UpdatesAvailable(new Component[] { runtime }, Constants.COMPANY));
 			Assert.False(runtime.Update);
 		}
 
