@@ -31,9 +31,10 @@ namespace CyteTia.Tests
 
 			// The runtime, a dependency of AX01 too, is missing until installed
 			Fixture.Registry("AX01 2.1.0", "AX02 1.5.0", "AX03 3.0.2");
-			Assert.True(Program.UpdatesAvailable(Program.GetManifest(Fixture.Settings("http")).Components, Constants.COMPANY));
+			manifest = Program.GetManifest(Fixture.Settings("http"));
+			Assert.True(Program.UpdatesAvailable(manifest.Components, Constants.COMPANY));
 			Fixture.Install(manifest.Components[0].Components[1].ProductCode);
-			Assert.False(Program.UpdatesAvailable(Program.GetManifest(Fixture.Settings("http")).Components, Constants.COMPANY));
+			Assert.False(Program.UpdatesAvailable(manifest.Components, Constants.COMPANY));
 		}
 
 		[Fact]
