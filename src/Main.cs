@@ -228,7 +228,7 @@ namespace CyteTia
 				// Only do this for the modules targeted for update
 				if (manifest.Components[i].Update)
 				{
-					ModuleInfo moduleInfo = RegistryKeys.GetModuleInfo(manifest.Components[i].ModuleCode, "EVVORIX");
+					ModuleInfo moduleInfo = RegistryKeys.GetModuleInfo(manifest.Components[i].ModuleCode, Constants.COMPANY);
 					if (moduleInfo != null)
 					{
 						// Take today's date and add the component's required days for expiration (eg. today's date + 60 days)
@@ -267,7 +267,7 @@ namespace CyteTia
 						// Refresh the expiration date only if the new expiration date is sooner than the existing expiration date
 						if (currentExpirationDate > newExpirationDate)
 						{
-							RegistryKeys.SetExpirationDate(moduleInfo, newExpirationDate, "EVVORIX");
+							RegistryKeys.SetExpirationDate(moduleInfo, newExpirationDate, Constants.COMPANY);
 						}
 					}
 				}
@@ -330,7 +330,7 @@ namespace CyteTia
 		// it was installed, find the InstallSource directory and installer file of the installed package.
 		public static void RemoveAllModules(Splash splash)
 		{
-			ArrayList modules = RegistryKeys.GetAllModuleInfo("EVVORIX");
+			ArrayList modules = RegistryKeys.GetAllModuleInfo(Constants.COMPANY);
 
 			foreach (ModuleInfo module in modules)
 			{
@@ -374,7 +374,7 @@ namespace CyteTia
 
 			foreach (Process process in aProcesses)
 			{
-				if (process.ProcessName.IndexOf("AX", StringComparison.InvariantCultureIgnoreCase) == 0 && process.ProcessName.Length == 4)
+				if (process.ProcessName.IndexOf(Constants.COMPANY_PREFIX, StringComparison.InvariantCultureIgnoreCase) == 0 && process.ProcessName.Length == 4)
 				{
 					return true;
 				}
@@ -395,11 +395,11 @@ namespace CyteTia
 			}
 
 			// Create the common data folder if it doesn't exist
-			Directory.CreateDirectory(String.Format("{0}\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EVVORIX"));
+			Directory.CreateDirectory(String.Format("{0}\\{1}", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.COMPANY));
 
 			// Create the log file
-			LogFile = new System.IO.StreamWriter(String.Format("{0}\\{1}\\CyteTia_{2}_{3}.log", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "EVVORIX", Environment.UserName, IsElevated ? "elevated" : "standard"));
-			LogFile.WriteLine(String.Format("Company: {0}", "EVVORIX"));
+			LogFile = new System.IO.StreamWriter(String.Format("{0}\\{1}\\CyteTia_{2}_{3}.log", Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.COMPANY, Environment.UserName, IsElevated ? "elevated" : "standard"));
+			LogFile.WriteLine(String.Format("Company: {0}", Constants.COMPANY));
 			LogFile.WriteLine(String.Format("Command line: {0}", Environment.CommandLine));
 
 			// Retrieve parameters
@@ -449,7 +449,7 @@ namespace CyteTia
 			}
 
 			// Check to see if auto-update has been blocked by the registry
-			bool bBlockAutoUpdate = RegistryKeys.BlockAutoUpdate("EVVORIX");
+			bool bBlockAutoUpdate = RegistryKeys.BlockAutoUpdate(Constants.COMPANY);
 			LogFile.WriteLine(String.Format("Block auto-update: {0}", bBlockAutoUpdate));
 			if (bBlockAutoUpdate == true)
 			{
@@ -614,8 +614,8 @@ namespace CyteTia
 				this.settings.ConnectionType = ConnectionType.http;
 				this.settings.Secure = false;
 				this.settings.Server = "updates.example";
-				this.settings.Location = "illustrations";
-				this.settings.Manifest = "Manifest.xml";
+				this.settings.Location = Constants.SETTINGS_LOCATION;
+				this.settings.Manifest = Constants.SETTINGS_MANIFEST;
 			}
 
 			Program.LogFile.WriteLine(String.Format("Connection type: {0}", this.settings.ConnectionType));
@@ -643,7 +643,7 @@ namespace CyteTia
 				this.Text = Program.GetLocalizedString(this.manifest.StringTable.Title);
 
 				// Iterate local registry for software updates, set the manifest for download if there are updates available					
-				bool bUpdatesAvailable = Program.UpdatesAvailable(this.manifest.Components, "EVVORIX");
+				bool bUpdatesAvailable = Program.UpdatesAvailable(this.manifest.Components, Constants.COMPANY);
 				if (bUpdatesAvailable == true)
 				{
 					Program.LogFile.WriteLine("Updates available.");
@@ -704,7 +704,7 @@ namespace CyteTia
 							Program.LogFile.WriteLine("Proceed with update.");
 
 							// If the flag in the registry indicates this is a full install, remove any legacy installs
-							if (RegistryKeys.IsUpdate("EVVORIX") == false)
+							if (RegistryKeys.IsUpdate(Constants.COMPANY) == false)
 							{
 								Program.LogFile.WriteLine("Full install of all components in the manifest.");
 								if (RemoveLegacyInstalls(this.manifest.Components, this.manifest.LegacyInfo) == false)
@@ -730,7 +730,7 @@ namespace CyteTia
 						{
 							// If this was a quiet update check to see if we need to flash a message
 							Program.LogFile.WriteLine("Skip update, refresh expiration dates");
-							if (RegistryKeys.IsUpdate("EVVORIX") == true)
+							if (RegistryKeys.IsUpdate(Constants.COMPANY) == true)
 							{
 								Program.UpdateExpirationDates(this.manifest);
 							}
@@ -867,7 +867,7 @@ namespace CyteTia
 			// Uninstall the existing version
 			this.lblStatus.Text = String.Format(Program.rm.GetString("RemovePrevious"), Environment.NewLine, Program.GetLocalizedString(component.Name));
 			this.Refresh();
-			return Program.UninstallPackage(RegistryKeys.GetModuleInfo(component.ModuleCode, "EVVORIX"));
+			return Program.UninstallPackage(RegistryKeys.GetModuleInfo(component.ModuleCode, Constants.COMPANY));
 		}
 
 		// Install a component package
@@ -949,7 +949,7 @@ namespace CyteTia
 						MessageBox.Show(Program.GetLocalizedString(this.manifest.StringTable.LegacyPrompt),
 							Program.GetLocalizedString(this.manifest.StringTable.Title), MessageBoxButtons.OK, MessageBoxIcon.Asterisk);					
 					}					
-					this.lblStatus.Text = String.Format(Program.rm.GetString("RemovePrevious"), Environment.NewLine, "EVVORIX");
+					this.lblStatus.Text = String.Format(Program.rm.GetString("RemovePrevious"), Environment.NewLine, Constants.COMPANY);
 					psiStart.FileName = "msiexec.exe";
 					psiStart.Arguments = string.Format("/x{0}", legacy[i].ProductCode);
 					
