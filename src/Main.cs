@@ -27,7 +27,7 @@ namespace CyteTia
 		public static StreamWriter LogFile = null;
 		public static SingleAssemblyComponentResourceManager rm = new SingleAssemblyComponentResourceManager(typeof(CyteTia.Properties.Resources));
 
-		[DllImport("user32", CharSet = CharSet.None, ExactSpelling = false, CallingConvention = CallingConvention.StdCall)]
+		[DllImport("user32")]
 		private static extern void SetForegroundWindow(IntPtr hWnd);
 
 		public static bool IsElevated
@@ -604,7 +604,7 @@ namespace CyteTia
 				XmlTextReader settingsReader = new XmlTextReader("ConnectionSettings.xml");
 				settingsReader.DtdProcessing = DtdProcessing.Prohibit;
 				settingsReader.XmlResolver = null;
-				this.settings = (ConnectionSettings)(settingsParser.Deserialize(settingsReader));
+				this.settings = (ConnectionSettings)settingsParser.Deserialize(settingsReader);
 				settingsReader.Close();
 			}
 			catch (Exception exception)
@@ -881,7 +881,7 @@ namespace CyteTia
 			{
 				psiStart.WorkingDirectory = Path.GetTempPath();
 				psiStart.FileName = Path.GetTempPath() + "\\" + component.PackageFile;
-				psiStart.Arguments = String.Format("{0}", component.CommandLine);
+				psiStart.Arguments = component.CommandLine;
 			}
 			else if (component.package == PackageType.msi)
 			{
@@ -889,7 +889,7 @@ namespace CyteTia
 				UninstallExistingVersion(component);
 				psiStart.WorkingDirectory = Path.GetTempPath();
 				psiStart.FileName = "msiexec.exe";
-				psiStart.Arguments = String.Format("/i \"{0}\" /passive ALLUSERS=1 LANG={1}", (component.PackageFile ?? "").Replace("\"", ""), (int)Program.Language);
+				psiStart.Arguments = String.Format("/i \"{0}\" /passive ALLUSERS=1 LANG={1}", (component.PackageFile ?? "").Replace("\"", ""), Program.Language);
 			}
 
 			Process process = Process.Start(psiStart);
