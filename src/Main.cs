@@ -177,12 +177,6 @@ namespace CyteTia
 							components[i].Update = true;
 							bUpdatesAvailable = true;
 						}
-
-						// Iterate for dependencies
-						if (UpdatesAvailable(components[i].Components, sCompany))
-						{
-							bUpdatesAvailable = true;
-						}
 						break;
 					
 					case PackageType.msi:
@@ -198,13 +192,13 @@ namespace CyteTia
 								bUpdatesAvailable = true;
 							}
 						}
-
-						// Iterate for dependencies
-						if (UpdatesAvailable(components[i].Components, sCompany))
-						{
-							bUpdatesAvailable = true;
-						}
 						break;	
+				}
+
+				// Iterate for dependencies
+				if (UpdatesAvailable(components[i].Components, sCompany))
+				{
+					bUpdatesAvailable = true;
 				}
 			}
 
